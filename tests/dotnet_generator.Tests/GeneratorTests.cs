@@ -119,7 +119,8 @@ public class GeneratorTests : IDisposable
     {
         Process.Start("sn", "-q -k " + Path.Combine(m_Dir, "key.snk")).WaitForExit();
         Assert.Equal(0, Generate("Sample", "-path", "Options.dll", "-sign-key", "key.snk", "-app-nsp", "MyApp",
-            "-gen-default-args", "true", "-use-cf", "true", "-compiler-options", "/optimize+").Code);
+            "-gen-default-args", "true", "-use-cf", "true", "-compiler-options", "/doc:Options.xml").Code);
+        Assert.True(File.Exists(Path.Combine(m_Dir, "Options.xml")));
         Assembly assembly = Assembly.LoadFrom(Path.Combine(m_Dir, "Options.dll"));
         Assert.NotEmpty(assembly.GetName().GetPublicKey());
         Type person = assembly.GetType("MyApp.Sample.Person");
