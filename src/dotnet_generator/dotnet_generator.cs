@@ -58,6 +58,8 @@ class dotnet_generatoc
     // Entry point.
     static int Main(string[] args)
     {
+        StreamReader reader = null;
+        CacheConnection conn = null;
         // The outer catch turns any uncaught exception, such as a Boolean.Parse failure on
         // "-use-cf yes", into exit code 4.
         try
@@ -88,7 +90,6 @@ class dotnet_generatoc
                 return 1;
             }
             // Try to open the file with the class/package names.
-            StreamReader reader;
             try
             {
                 // The file is read in the system's default ANSI code page, so names must be saved
@@ -268,7 +269,7 @@ class dotnet_generatoc
 
 			// The connection is opened only after every argument has been validated, so argument
 			// mistakes never touch the server.
-			CacheConnection conn = new CacheConnection(connectionstring);
+			conn = new CacheConnection(connectionstring);
 			try
 			{
 				conn.Open();
@@ -336,6 +337,12 @@ class dotnet_generatoc
         {
             Console.Error.WriteLine(e.Message);
             return 4;
+        }
+        finally
+        {
+            // The class list file and the connection are released on every path.
+            if (reader != null) reader.Close();
+            if (conn != null) conn.Close();
         }
     }
 }

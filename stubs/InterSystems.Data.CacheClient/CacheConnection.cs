@@ -61,6 +61,12 @@ public class CacheConnection
         m_Classes = XDocument.Load(file).Root.Elements("Class").ToList();
     }
 
+    // Lets the class dictionary go. Closing a connection that is not open does nothing.
+    public void Close()
+    {
+        m_Classes = null;
+    }
+
     // Writes the proxies of all the listed classes into one source file.
     public void GenSourceFile(string path, CodeDomProvider provider, IEnumerator classes, GeneratorOptions opts, IList warnings)
     {
