@@ -353,26 +353,26 @@ class dotnet_generatoc
 /// </summary>
 class EnumeratorAdaptor : IEnumerator
 {
-    private StringEnumerator m_IEnumerator;
+    private StringEnumerator m_StringEnumerator;
     internal EnumeratorAdaptor(StringCollection p_Collection)
     {
-        m_IEnumerator = p_Collection.GetEnumerator();
+        m_StringEnumerator = p_Collection.GetEnumerator();
     }
     public void Reset()
     {
-        m_IEnumerator.Reset();
+        m_StringEnumerator.Reset();
     }
     public object Current
     {
         get
         {
-            return m_IEnumerator.Current;
+            return m_StringEnumerator.Current;
         }
     }
     
     public bool MoveNext()
     {
-        return m_IEnumerator.MoveNext();
+        return m_StringEnumerator.MoveNext();
     }
 }
 
