@@ -279,7 +279,7 @@ class dotnet_generatoc
 				Console.Error.WriteLine(e.ToString());
 				return 2;
 			}
-            IList warnings = new System.Collections.ArrayList();
+            IList warnings = new ArrayList();
             
             // Generate the wrapper files.
             IEnumerator classenumerator = new EnumeratorAdaptor(classes);
@@ -323,7 +323,7 @@ class dotnet_generatoc
                 Console.WriteLine("Done!");
                 return 0;
             }
-            foreach (InterSystems.Data.CacheTypes.CacheStatus cs in warnings)
+            foreach (CacheStatus cs in warnings)
             {
                 if (cs.Code > 0)
                 {
